@@ -5,26 +5,26 @@ namespace nfsetipos
 {
     public class BeltaroEnviarLoteRpsEnvio
     {
-        public EnviarLoteRpsEnvio EnviarLoteRpsEnvio { get; set; }
+        public EnviarLoteRpsEnvio EnviarLoteRpsEnvio;
         [XmlArrayItem("ComplementoServico")]
-        public tcInfDeclaracaoPrestacaoServico[] ComplementoServicos { get; set; }
-        public string Ambiente { get; set; }
+        public tcInfDeclaracaoPrestacaoServico[] ComplementoServicos;
+        public string Ambiente;
     }
 
     public class EnviarLoteRpsEnvio
     {
-        public tcLoteRps LoteRps { get; set; }
+        public tcLoteRps LoteRps;
     }
 
     public class tcLoteRps
     {
-        public string Id { get; set; }
-        public string NumeroLote { get; set; }
-        public tcCpfCnpj CpfCnpj { get; set; }
-        public string InscricaoMunicipal { get; set; }
-        public int QuantidadeRps { get; set; }
+        public string Id;
+        public string NumeroLote;
+        public tcCpfCnpj CpfCnpj;
+        public string InscricaoMunicipal;
+        public int QuantidadeRps;
         [XmlArrayItem("Rps")]
-        public tcDeclaracaoPrestacaoServico[] ListaRps { get; set; }
+        public tcDeclaracaoPrestacaoServico[] ListaRps;
     }
 
     public enum ItemChoiceType
@@ -38,152 +38,138 @@ namespace nfsetipos
         [XmlElement("Cnpj", typeof(string))]
         [XmlElement("Cpf", typeof(string))]
         [XmlChoiceIdentifier("ItemElementName")]
-        public string Item { get; set; }
-        [XmlIgnore]
-        public ItemChoiceType ItemElementName { get; set; }
+        public string Item;
+        [XmlIgnore] public ItemChoiceType ItemElementName;
     }
 
     public class tcIdentificacaoPessoaEmpresa
     {
-        public tcCpfCnpj CpfCnpj { get; set; }
-        public string InscricaoMunicipal { get; set; }
+        public tcCpfCnpj CpfCnpj;
+        public string InscricaoMunicipal;
     }
 
     public class tcDeclaracaoPrestacaoServico
     {
-        public tcInfDeclaracaoPrestacaoServico InfDeclaracaoPrestacaoServico { get; set; }
+        public tcInfDeclaracaoPrestacaoServico InfDeclaracaoPrestacaoServico;
     }
 
     public class tcInfDeclaracaoPrestacaoServico
     {
-        public tcInfRps Rps { get; set; }
-        public DateTime Competencia { get; set; }
-        public tcDadosServico Servico { get; set; }
-        public tcIdentificacaoPessoaEmpresa Prestador { get; set; }
-        public tcDadosTomador Tomador { get; set; }
-        public sbyte RegimeEspecialTributacao { get; set; }
-        [XmlIgnore]
-        public bool RegimeEspecialTributacaoSpecified { get; set; }
-        public sbyte OptanteSimplesNacional { get; set; }
-        public sbyte IncentivoFiscal { get; set; }
+        public tcInfRps Rps;
+        public DateTime Competencia;
+        public tcDadosServico Servico;
+        public tcIdentificacaoPessoaEmpresa Prestador;
+        public tcDadosTomador Tomador;
+        public sbyte RegimeEspecialTributacao;
+        [XmlIgnore] public bool RegimeEspecialTributacaoSpecified;
+        public sbyte OptanteSimplesNacional;
+        public sbyte IncentivoFiscal;
     }
 
     public class tcInfRps
     {
-        public string Id { get; set; }
-        public tcIdentificacaoRps IdentificacaoRps { get; set; }
-        public DateTime DataEmissao { get; set; }
-        public sbyte Status { get; set; }
+        public string Id;
+        public tcIdentificacaoRps IdentificacaoRps;
+        public DateTime DataEmissao;
+        public sbyte Status;
     }
 
     public class tcIdentificacaoRps
     {
-        public string Numero { get; set; }
-        public string Serie { get; set; }
-        public sbyte Tipo { get; set; }
+        public string Numero;
+        public string Serie;
+        public sbyte Tipo;
     }
 
     public class tcDadosServico
     {
-        public tcValoresDeclaracaoServico Valores { get; set; }
-        public sbyte IssRetido { get; set; }
-        public sbyte ResponsavelRetencao { get; set; }
-        public string ItemListaServico { get; set; }
-        public int CodigoCnae { get; set; }
-        [XmlIgnore]
-        public bool CodigoCnaeSpecified { get; set; }
-        public string CodigoTributacaoMunicipio { get; set; }
-        public string Discriminacao { get; set; }
-        public int CodigoMunicipio { get; set; }
-        public string CodigoPais { get; set; }
-        public sbyte ExigibilidadeISS { get; set; }
-        public string NumeroProcesso { get; set; }
+        public tcValoresDeclaracaoServico Valores;
+        public sbyte IssRetido;
+        public sbyte ResponsavelRetencao;
+        public string ItemListaServico;
+        public int CodigoCnae;
+        [XmlIgnore] public bool CodigoCnaeSpecified;
+        public string CodigoTributacaoMunicipio;
+        public string Discriminacao;
+        public int CodigoMunicipio;
+        public string CodigoPais;
+        public sbyte ExigibilidadeISS;
+        public string NumeroProcesso;
     }
 
     public class tcValoresDeclaracaoServico
     {
-        public decimal ValorServicos { get; set; }
-        public decimal ValorDeducoes { get; set; }
-        [XmlIgnore]
-        public bool ValorDeducoesSpecified { get; set; }
-        public decimal ValorPis { get; set; }
-        [XmlIgnore]
-        public bool ValorPisSpecified { get; set; }
-        public decimal ValorCofins { get; set; }
-        [XmlIgnore]
-        public bool ValorCofinsSpecified { get; set; }
-        public decimal ValorInss { get; set; }
-        [XmlIgnore]
-        public bool ValorInssSpecified { get; set; }
-        public decimal ValorIr { get; set; }
-        [XmlIgnore]
-        public bool ValorIrSpecified { get; set; }
-        public decimal ValorCsll { get; set; }
-        [XmlIgnore]
-        public bool ValorCsllSpecified { get; set; }
-        public decimal OutrasRetencoes { get; set; }
-        [XmlIgnore]
-        public bool OutrasRetencoesSpecified { get; set; }
-        public decimal ValorIss { get; set; }
-        [XmlIgnore]
-        public bool ValorIssSpecified { get; set; }
-        public decimal Aliquota { get; set; }
-        [XmlIgnore]
-        public bool AliquotaSpecified { get; set; }
-        public decimal DescontoIncondicionado { get; set; }
-        [XmlIgnore]
-        public bool DescontoIncondicionadoSpecified { get; set; }
-        public decimal DescontoCondicionado { get; set; }
-        [XmlIgnore]
-        public bool DescontoCondicionadoSpecified { get; set; }
+        public decimal ValorServicos;
+        public decimal ValorDeducoes;
+        [XmlIgnore] public bool ValorDeducoesSpecified;
+        public decimal ValorPis;
+        [XmlIgnore] public bool ValorPisSpecified;
+        public decimal ValorCofins;
+        [XmlIgnore] public bool ValorCofinsSpecified;
+        public decimal ValorInss;
+        [XmlIgnore] public bool ValorInssSpecified;
+        public decimal ValorIr;
+        [XmlIgnore] public bool ValorIrSpecified;
+        public decimal ValorCsll;
+        [XmlIgnore] public bool ValorCsllSpecified;
+        public decimal OutrasRetencoes;
+        [XmlIgnore] public bool OutrasRetencoesSpecified;
+        public decimal ValorIss;
+        [XmlIgnore] public bool ValorIssSpecified;
+        public decimal Aliquota;
+        [XmlIgnore] public bool AliquotaSpecified;
+        public decimal DescontoIncondicionado;
+        [XmlIgnore] public bool DescontoIncondicionadoSpecified;
+        public decimal DescontoCondicionado;
+        [XmlIgnore] public bool DescontoCondicionadoSpecified;
     }
 
     public class tcDadosTomador
     {
-        public tcIdentificacaoPessoaEmpresa IdentificacaoTomador { get; set; }
-        public string RazaoSocial { get; set; }
-        public tcEndereco Endereco { get; set; }
-        public tcContato Contato { get; set; }
+        public tcIdentificacaoPessoaEmpresa IdentificacaoTomador;
+        public string RazaoSocial;
+        public tcEndereco Endereco;
+        public tcContato Contato;
     }
 
     public class tcEndereco
     {
-        public string Endereco { get; set; }
-        public string Numero { get; set; }
-        public string Complemento { get; set; }
-        public string Bairro { get; set; }
-        public int CodigoMunicipio { get; set; }
-        public string Uf { get; set; }
-        public string Cep { get; set; }
+        public string Endereco;
+        public string Numero;
+        public string Complemento;
+        public string Bairro;
+        public int CodigoMunicipio;
+        public string Uf;
+        public string Cep;
     }
 
     public class tcContato
     {
-        public string Telefone { get; set; }
-        public string Email { get; set; }
+        public string Telefone;
+        public string Email;
     }
 
     public class BeltaroConsultarLoteRpsEnvio
     {
-        public ConsultarLoteRpsEnvio ConsultarLoteRpsEnvio { get; set; }
+        public ConsultarLoteRpsEnvio ConsultarLoteRpsEnvio;
     }
 
     public class ConsultarLoteRpsEnvio
     {
-        public tcIdentificacaoPessoaEmpresa Prestador { get; set; }
-        public string Protocolo { get; set; }
+        public tcIdentificacaoPessoaEmpresa Prestador;
+        public string Protocolo;
     }
 
     public class BeltaroConsultarNfseRpsEnvio
     {
-        public ConsultarNfseRpsEnvio ConsultarNfseRpsEnvio { get; set; }
-        public string Ambiente { get; set; }
+        public ConsultarNfseRpsEnvio ConsultarNfseRpsEnvio;
+        public string Ambiente;
     }
 
     public class ConsultarNfseRpsEnvio
     {
-        public tcIdentificacaoPessoaEmpresa Prestador { get; set; }
-        public tcIdentificacaoRps IdentificacaoRps { get; set; }
+        public tcIdentificacaoPessoaEmpresa Prestador;
+        public tcIdentificacaoRps IdentificacaoRps;
     }
 
     public class BeltaroConsultarNfseEnvio
@@ -192,32 +178,32 @@ namespace nfsetipos
 
     public class BeltaroCancelarNfseEnvio
     {
-        public CancelarNfseEnvio CancelarNfseEnvio { get; set; }
-        public string Ambiente { get; set; }
+        public CancelarNfseEnvio CancelarNfseEnvio;
+        public string Ambiente;
     }
 
     public class CancelarNfseEnvio
     {
-        public tcPedidoCancelamento Pedido { get; set; }
+        public tcPedidoCancelamento Pedido;
     }
 
     public class tcPedidoCancelamento
     {
-        public tcInfPedidoCancelamento InfPedidoCancelamento { get; set; }
+        public tcInfPedidoCancelamento InfPedidoCancelamento;
     }
 
     public class tcInfPedidoCancelamento
     {
-        public string Id { get; set; }
-        public tcIdentificacaoNfse IdentificacaoNfse { get; set; }
-        public string CodigoCancelamento { get; set; }
+        public string Id;
+        public tcIdentificacaoNfse IdentificacaoNfse;
+        public string CodigoCancelamento;
     }
 
     public class tcIdentificacaoNfse
     {
-        public string Numero { get; set; }
-        public tcCpfCnpj CpfCnpj { get; set; }
-        public string InscricaoMunicipal { get; set; }
-        public int CodigoMunicipio { get; set; }
+        public string Numero;
+        public tcCpfCnpj CpfCnpj;
+        public string InscricaoMunicipal;
+        public int CodigoMunicipio;
     }
 }

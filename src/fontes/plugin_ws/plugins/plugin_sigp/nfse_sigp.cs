@@ -6,46 +6,46 @@ namespace nfse_sigp
     [XmlRoot(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
     public class EnviarLoteRpsEnvio
     {
-        public tcLoteRps LoteRps { get; set; }
+        public tcLoteRps LoteRps;
     }
 
     [XmlRoot(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
     public class ConsultarLoteRpsEnvio
     {
-        public tcIdentificacaoPessoaEmpresa Prestador { get; set; }
-        public string Protocolo { get; set; }
+        public tcIdentificacaoPessoaEmpresa Prestador;
+        public string Protocolo;
     }
 
     [XmlRoot(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
     public class ConsultarNfseRpsEnvio
     {
-        public tcIdentificacaoRps IdentificacaoRps { get; set; }
-        public tcIdentificacaoPessoaEmpresa Prestador { get; set; }
+        public tcIdentificacaoRps IdentificacaoRps;
+        public tcIdentificacaoPessoaEmpresa Prestador;
     }
 
     [XmlRoot(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
     public class CancelarNfseEnvio
     {
-        public tcPedidoCancelamento Pedido { get; set; }
+        public tcPedidoCancelamento Pedido;
     }
 
     public class tcLoteRps
     {
         [XmlAttribute]
-        public string Id { get; set; }
+        public string Id;
         [XmlAttribute]
-        public string versao { get; set; }
-        public string NumeroLote { get; set; }
-        public tcIdentificacaoPessoaEmpresa Prestador { get; set; }
-        public int QuantidadeRps { get; set; }
+        public string versao;
+        public string NumeroLote;
+        public tcIdentificacaoPessoaEmpresa Prestador;
+        public int QuantidadeRps;
         [XmlArrayItem("Rps")]
-        public tcDeclaracaoPrestacaoServico[] ListaRps { get; set; }
+        public tcDeclaracaoPrestacaoServico[] ListaRps;
     }
 
     public class tcIdentificacaoPessoaEmpresa
     {
-        public tcCpfCnpj CpfCnpj { get; set; }
-        public string InscricaoMunicipal { get; set; }
+        public tcCpfCnpj CpfCnpj;
+        public string InscricaoMunicipal;
     }
 
     public enum ItemChoiceType
@@ -59,30 +59,28 @@ namespace nfse_sigp
         [XmlElement("Cnpj", typeof(string))]
         [XmlElement("Cpf", typeof(string))]
         [XmlChoiceIdentifier("ItemElementName")]
-        public string Item { get; set; }
-        [XmlIgnore]
-        public ItemChoiceType ItemElementName { get; set; }
+        public string Item;
+        [XmlIgnore] public ItemChoiceType ItemElementName;
     }
 
     public class tcDeclaracaoPrestacaoServico
     {
-        public tcInfDeclaracaoPrestacaoServico InfDeclaracaoPrestacaoServico { get; set; }
+        public tcInfDeclaracaoPrestacaoServico InfDeclaracaoPrestacaoServico;
     }
 
     public class tcInfDeclaracaoPrestacaoServico
     {
-        public tcInfRps Rps { get; set; }
+        public tcInfRps Rps;
         [XmlElement(DataType = "date")]
-        public DateTime Competencia { get; set; }
-        public tcDadosServico Servico { get; set; }
-        public tcIdentificacaoPessoaEmpresa Prestador { get; set; }
-        public tcDadosTomador TomadorServico { get; set; }
-        public tcDadosIntermediario Intermediario { get; set; }
-        public sbyte RegimeEspecialTributacao { get; set; }
-        [XmlIgnore]
-        public bool RegimeEspecialTributacaoSpecified { get; set; }
-        public sbyte OptanteSimplesNacional { get; set; }
-        public sbyte IncentivoFiscal { get; set; }
+        public DateTime Competencia;
+        public tcDadosServico Servico;
+        public tcIdentificacaoPessoaEmpresa Prestador;
+        public tcDadosTomador TomadorServico;
+        public tcDadosIntermediario Intermediario;
+        public sbyte RegimeEspecialTributacao;
+        [XmlIgnore] public bool RegimeEspecialTributacaoSpecified;
+        public sbyte OptanteSimplesNacional;
+        public sbyte IncentivoFiscal;
     }
 
     public class tcDadosIntermediario
@@ -92,103 +90,90 @@ namespace nfse_sigp
     public class tcInfRps
     {
         [XmlAttribute]
-        public string Id { get; set; }
-        public tcIdentificacaoRps IdentificacaoRps { get; set; }
+        public string Id;
+        public tcIdentificacaoRps IdentificacaoRps;
         [XmlElement(DataType = "date")]
-        public DateTime DataEmissao { get; set; }
-        public sbyte Status { get; set; }
-        public tcIdentificacaoRps RpsSubstituido { get; set; }
+        public DateTime DataEmissao;
+        public sbyte Status;
+        public tcIdentificacaoRps RpsSubstituido;
     }
 
     public class tcIdentificacaoRps
     {
-        public string Numero { get; set; }
-        public string Serie { get; set; }
-        public sbyte Tipo { get; set; }
+        public string Numero;
+        public string Serie;
+        public sbyte Tipo;
     }
 
     public class tcDadosServico
     {
-        public tcValoresDeclaracaoServico Valores { get; set; }
-        public sbyte IssRetido { get; set; }
-        public sbyte ResponsavelRetencao { get; set; }
-        public tsItemListaServico ItemListaServico { get; set; }
-        public int CodigoCnae { get; set; }
-        [XmlIgnore]
-        public bool CodigoCnaeSpecified { get; set; }
-        public string CodigoTributacaoMunicipio { get; set; }
-        public string Discriminacao { get; set; }
-        public int CodigoMunicipio { get; set; }
-        public string CodigoPais { get; set; }
-        public sbyte ExigibilidadeISS { get; set; }
-        public int MunicipioIncidencia { get; set; }
-        [XmlIgnore]
-        public bool MunicipioIncidenciaSpecified { get; set; }
-        public string NumeroProcesso { get; set; }
+        public tcValoresDeclaracaoServico Valores;
+        public sbyte IssRetido;
+        public sbyte ResponsavelRetencao;
+        public tsItemListaServico ItemListaServico;
+        public int CodigoCnae;
+        [XmlIgnore] public bool CodigoCnaeSpecified;
+        public string CodigoTributacaoMunicipio;
+        public string Discriminacao;
+        public int CodigoMunicipio;
+        public string CodigoPais;
+        public sbyte ExigibilidadeISS;
+        public int MunicipioIncidencia;
+        [XmlIgnore] public bool MunicipioIncidenciaSpecified;
+        public string NumeroProcesso;
     }
 
     public class tcValoresDeclaracaoServico
     {
-        public decimal ValorServicos { get; set; }
-        public decimal ValorDeducoes { get; set; }
-        [XmlIgnore]
-        public bool ValorDeducoesSpecified { get; set; }
-        public decimal ValorPis { get; set; }
-        [XmlIgnore]
-        public bool ValorPisSpecified { get; set; }
-        public decimal ValorCofins { get; set; }
-        [XmlIgnore]
-        public bool ValorCofinsSpecified { get; set; }
-        public decimal ValorInss { get; set; }
-        [XmlIgnore]
-        public bool ValorInssSpecified { get; set; }
-        public decimal ValorIr { get; set; }
-        [XmlIgnore]
-        public bool ValorIrSpecified { get; set; }
-        public decimal ValorCsll { get; set; }
-        [XmlIgnore]
-        public bool ValorCsllSpecified { get; set; }
-        public decimal OutrasRetencoes { get; set; }
-        [XmlIgnore]
-        public bool OutrasRetencoesSpecified { get; set; }
-        public decimal ValorIss { get; set; }
-        [XmlIgnore]
-        public bool ValorIssSpecified { get; set; }
-        public decimal Aliquota { get; set; }
-        [XmlIgnore]
-        public bool AliquotaSpecified { get; set; }
-        public decimal DescontoIncondicionado { get; set; }
-        [XmlIgnore]
-        public bool DescontoIncondicionadoSpecified { get; set; }
-        public decimal DescontoCondicionado { get; set; }
-        [XmlIgnore]
-        public bool DescontoCondicionadoSpecified { get; set; }
+        public decimal ValorServicos;
+        public decimal ValorDeducoes;
+        [XmlIgnore] public bool ValorDeducoesSpecified;
+        public decimal ValorPis;
+        [XmlIgnore] public bool ValorPisSpecified;
+        public decimal ValorCofins;
+        [XmlIgnore] public bool ValorCofinsSpecified;
+        public decimal ValorInss;
+        [XmlIgnore] public bool ValorInssSpecified;
+        public decimal ValorIr;
+        [XmlIgnore] public bool ValorIrSpecified;
+        public decimal ValorCsll;
+        [XmlIgnore] public bool ValorCsllSpecified;
+        public decimal OutrasRetencoes;
+        [XmlIgnore] public bool OutrasRetencoesSpecified;
+        public decimal ValorIss;
+        [XmlIgnore] public bool ValorIssSpecified;
+        public decimal Aliquota;
+        [XmlIgnore] public bool AliquotaSpecified;
+        public decimal DescontoIncondicionado;
+        [XmlIgnore] public bool DescontoIncondicionadoSpecified;
+        public decimal DescontoCondicionado;
+        [XmlIgnore] public bool DescontoCondicionadoSpecified;
     }
 
     public class tcDadosTomador
     {
-        public tcIdentificacaoPessoaEmpresa IdentificacaoTomador { get; set; }
-        public string RazaoSocial { get; set; }
+        public tcIdentificacaoPessoaEmpresa IdentificacaoTomador;
+        public string RazaoSocial;
         [XmlElement("Endereco", typeof(tcEndereco))]
         [XmlElement("EnderecoExterior", typeof(tcEnderecoExterior))]
-        public object Item { get; set; }
-        public tcContato Contato { get; set; }
+        public object Item;
+        public tcContato Contato;
     }
 
     public class tcEndereco
     {
-        public string Endereco { get; set; }
-        public string Numero { get; set; }
-        public string Complemento { get; set; }
-        public string Bairro { get; set; }
-        public int CodigoMunicipio { get; set; }
-        public string Uf { get; set; }
-        public string Cep { get; set; }
+        public string Endereco;
+        public string Numero;
+        public string Complemento;
+        public string Bairro;
+        public int CodigoMunicipio;
+        public string Uf;
+        public string Cep;
     }
 
     public class tcEnderecoExterior
     {
-        public string CodigoPais { get; set; }
+        public string CodigoPais;
     }
 
     public enum ItemsChoiceType
@@ -202,30 +187,29 @@ namespace nfse_sigp
         [XmlElement("Telefone", typeof(string))]
         [XmlElement("Email", typeof(string))]
         [XmlChoiceIdentifier("ItemsElementName")]
-        public string[] Items { get; set; }
-        [XmlIgnore]
-        public ItemsChoiceType[] ItemsElementName { get; set; }
+        public string[] Items;
+        [XmlIgnore] public ItemsChoiceType[] ItemsElementName;
     }
 
     public class tcPedidoCancelamento
     {
-        public tcInfPedidoCancelamento InfPedidoCancelamento { get; set; }
+        public tcInfPedidoCancelamento InfPedidoCancelamento;
     }
 
     public class tcInfPedidoCancelamento
     {
         [XmlAttribute]
-        public string Id { get; set; }
-        public tcIdentificacaoNfse IdentificacaoNfse { get; set; }
-        public string CodigoCancelamento { get; set; }
+        public string Id;
+        public tcIdentificacaoNfse IdentificacaoNfse;
+        public string CodigoCancelamento;
     }
 
     public class tcIdentificacaoNfse
     {
-        public string Numero { get; set; }
-        public tcCpfCnpj CpfCnpj { get; set; }
-        public string InscricaoMunicipal { get; set; }
-        public int CodigoMunicipio { get; set; }
+        public string Numero;
+        public tcCpfCnpj CpfCnpj;
+        public string InscricaoMunicipal;
+        public int CodigoMunicipio;
     }
 
     public enum tsItemListaServico
