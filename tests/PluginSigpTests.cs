@@ -62,16 +62,17 @@ namespace tests
         [Fact]
         public void EnviarLoteRps_guarda_o_lote_que_ConsultarLoteRps_e_ConsultarNfseRps_mostram()
         {
-            plugin.BeltaroEnviarLoteRps(Pedido<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps"), url, null, ref resposta);
+            plugin.BeltaroEnviarLoteRps(Lote("2", "1"), url, null, ref resposta);
             BeltaroConsultarLoteRpsEnvio consultaLote = Pedido<BeltaroConsultarLoteRpsEnvio>("ConsultarLoteRps");
             consultaLote.ConsultarLoteRpsEnvio.Protocolo = Valor(resposta, "Protocolo");
             plugin.BeltaroConsultarLoteRps(consultaLote, url, null, ref resposta);
             Assert.Equal("4", Valor(resposta, "Situacao"));
+            Assert.Equal("2A1", Valor(resposta, "IdentificacaoRps"));
             string numero = Valor(resposta, "Numero");
             string codigoVerificacao = Valor(resposta, "CodigoVerificacao");
-            plugin.BeltaroConsultarNfseRps(ConsultaRps("1"), url, null, ref resposta);
-            Assert.Equal(new[] { numero, codigoVerificacao }, new[] { Valor(resposta, "Numero"), Valor(resposta, "CodigoVerificacao") });
             plugin.BeltaroConsultarNfseRps(Pedido<BeltaroConsultarNfseRpsEnvio>("ConsultarNfseRps"), url, null, ref resposta);
+            Assert.Equal(new[] { numero, codigoVerificacao }, new[] { Valor(resposta, "Numero"), Valor(resposta, "CodigoVerificacao") });
+            plugin.BeltaroConsultarNfseRps(ConsultaRps("1"), url, null, ref resposta);
             Assert.Equal((int.Parse(numero) + 1).ToString(), Valor(resposta, "Numero"));
         }
 
@@ -135,7 +136,7 @@ namespace tests
         }
 
         [Fact]
-        public void ConverteEnviarLoteRpsEnvio_monta_contato_municipio_de_incidencia_e_pais()
+        public void ConverteEnviarLoteRpsEnvio_monta_contato_municipio_de_incidencia_pais_e_endereco_exterior()
         {
             BeltaroEnviarLoteRpsEnvio envio = Pedido<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps");
             nfse_sigp.tcDeclaracaoPrestacaoServico[] lista = new plugin_sigp().ConverteEnviarLoteRpsEnvio(envio).LoteRps.ListaRps;
@@ -148,7 +149,11 @@ namespace tests
             Assert.False(lista[1].InfDeclaracaoPrestacaoServico.Servico.MunicipioIncidenciaSpecified);
             envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[1].InfDeclaracaoPrestacaoServico.Servico.ExigibilidadeISS = 4;
             envio.ComplementoServicos = new[] { null, new tcInfDeclaracaoPrestacaoServico { Servico = new tcDadosServico { CodigoPais = "249" } } };
-            Assert.Equal("249", new plugin_sigp().ConverteEnviarLoteRpsEnvio(envio).LoteRps.ListaRps[1].InfDeclaracaoPrestacaoServico.Servico.CodigoPais);
+            envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.Endereco.Uf = "EX";
+            envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.CodigoPais = "105";
+            lista = new plugin_sigp().ConverteEnviarLoteRpsEnvio(envio).LoteRps.ListaRps;
+            Assert.Equal("249", lista[1].InfDeclaracaoPrestacaoServico.Servico.CodigoPais);
+            Assert.Equal("105", ((nfse_sigp.tcEnderecoExterior)lista[0].InfDeclaracaoPrestacaoServico.TomadorServico.Item).CodigoPais);
         }
 
         [Fact]

@@ -59,7 +59,7 @@ namespace sigp
                         break;
                     case "ConsultarNfseRps":
                         Nota nota = notas.FirstOrDefault(n => n.Prestador == prestador && n.Rps == ChaveRps(dados.Element(NFSE + "IdentificacaoRps")));
-                        saida = nota == null ? Mensagem("ConsultarNfseRpsResposta", "E92", "RPS não encontrado para o prestador", "Confira número, série e tipo do RPS")
+                        saida = nota == null ? Mensagem("ConsultarNfseRpsResposta", "E92", "RPS não encontrado para o prestador", null)
                             : new XElement(NFSE + "ConsultarNfseRpsResposta", nota.CompNfse);
                         break;
                     default:
@@ -80,7 +80,7 @@ namespace sigp
             List<XElement> declaracoes = lote.Descendants(NFSE + "InfDeclaracaoPrestacaoServico").ToList();
             if (declaracoes.Any(d => notas.Any(n => n.Prestador == prestador && n.Rps == ChaveRps(d.Descendants(NFSE + "IdentificacaoRps").First()))))
             {
-                return Mensagem("EnviarLoteRpsSincronoResposta", "E10", "RPS já enviado pelo prestador", "Envie o lote sem os RPS já convertidos em NFS-e");
+                return Mensagem("EnviarLoteRpsSincronoResposta", "E10", "RPS já enviado pelo prestador", null);
             }
             XElement listaNfse = new XElement(NFSE + "ListaNfse");
             foreach (XElement declaracao in declaracoes)
@@ -136,7 +136,7 @@ namespace sigp
         private static XElement Mensagem(string raiz, string codigo, string mensagem, string correcao)
         {
             return new XElement(NFSE + raiz, new XElement(NFSE + "ListaMensagemRetorno", new XElement(NFSE + "MensagemRetorno",
-                new XElement(NFSE + "Codigo", codigo), new XElement(NFSE + "Mensagem", mensagem), new XElement(NFSE + "Correcao", correcao))));
+                new XElement(NFSE + "Codigo", codigo), new XElement(NFSE + "Mensagem", mensagem), correcao == null ? null : new XElement(NFSE + "Correcao", correcao))));
         }
     }
 }

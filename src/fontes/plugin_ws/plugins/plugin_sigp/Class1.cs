@@ -67,7 +67,7 @@ namespace plugins
             proxy_sigp_homolog.NfseWS nfseWS_homolog = new proxy_sigp_homolog.NfseWS();
             nfseWS.Url = url;
             nfseWS_homolog.Url = url;
-            if (url.StartsWith("https"))
+            if (url.StartsWith("https") && certificado != null)
             {
                 nfseWS.ClientCertificates.Add(certificado);
             }
@@ -97,7 +97,7 @@ namespace plugins
                             "<CodigoVerificacao>" + codigoVerificacaoNodeList[0].InnerText + "</CodigoVerificacao>" +
                             "<DataEmissao>" + datahora + "</DataEmissao>" +
                             "<DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps>" +
-                            "<Numero>" + numeroNodeList[0].InnerText + "</Numero>" +
+                            "<Numero>" + docnfse.GetElementsByTagName("IdentificacaoRps", "*")[0].FirstChild.InnerText + "</Numero>" +
                             "<Serie>" + serieNodeList[0].InnerText + "</Serie>" +
                             "<Tipo>1</Tipo></IdentificacaoRps>" +
                             "<DataEmissao>" + datahora + "</DataEmissao>" +
@@ -146,7 +146,7 @@ namespace plugins
             proxy_sigp_homolog.NfseWS nfseWS_homolog = new proxy_sigp_homolog.NfseWS();
             nfseWS.Url = url;
             nfseWS_homolog.Url = url;
-            if (url.StartsWith("https"))
+            if (url.StartsWith("https") && certificado != null)
             {
                 nfseWS.ClientCertificates.Add(certificado);
             }
@@ -163,7 +163,7 @@ namespace plugins
                 var serieNodeList = docRetorno.GetElementsByTagName("Serie", "*");
                 if (compNfseNode.Count > 0)
                 {
-                    string datahora = FormatDateTime(dataemissao[1].InnerText, "yyyy-MM-dd-hh:mm");
+                    string datahora = FormatDateTime(dataemissao[1].InnerText, "yyyy-MM-dd-HH:mm");
                     resposta = "<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><CompNfse><Nfse><InfNfse>" +
                         "<Numero>" + numeroNodeList[0].InnerText + "</Numero>" +
                         "<CodigoVerificacao>" + codigoVerificacaoNodeList[0].InnerText + "</CodigoVerificacao>" +
@@ -187,7 +187,7 @@ namespace plugins
                     {
                         foreach (XmlNode nodeMsg in mensagemRetorno)
                         {
-                            sb.AppendFormat("<MensagemRetorno><Codigo>{0}</Codigo><Mensagem>{1}</Mensagem><Correcao>{2}</Correcao></MensagemRetorno>", nodeMsg.ChildNodes.Item(0).InnerText, nodeMsg.ChildNodes.Item(1).InnerText, nodeMsg.ChildNodes.Item(2).InnerText);
+                            sb.AppendFormat("<MensagemRetorno><Codigo>{0}</Codigo><Mensagem>{1}</Mensagem><Correcao>{2}</Correcao></MensagemRetorno>", nodeMsg.ChildNodes.Item(0).InnerText, nodeMsg.ChildNodes.Item(1).InnerText, nodeMsg.ChildNodes.Item(2)?.InnerText);
                         }
                     }
                     else
@@ -345,6 +345,7 @@ namespace plugins
                         if (origservico.CodigoPais != null) servico.CodigoPais = origservico.CodigoPais;
                         nfse_sigp.tcEnderecoExterior eex = new nfse_sigp.tcEnderecoExterior();
                         eex.CodigoPais = origservico.CodigoPais.ToString().Trim();
+                        tomador.Item = eex;
                     }
                     else
                     {

@@ -49,7 +49,7 @@ namespace plugins
                     StringBuilder sb = new StringBuilder("<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>");
                     foreach (XmlNode nodeMsg in mensagemRetorno)
                     {
-                        sb.AppendFormat("<MensagemRetorno><Codigo>{0}</Codigo><Mensagem>{1}</Mensagem><Correcao>{2}</Correcao></MensagemRetorno>", nodeMsg.ChildNodes.Item(0).InnerText, nodeMsg.ChildNodes.Item(1).InnerText, nodeMsg.ChildNodes.Item(2).InnerText);
+                        sb.AppendFormat("<MensagemRetorno><Codigo>{0}</Codigo><Mensagem>{1}</Mensagem><Correcao>{2}</Correcao></MensagemRetorno>", nodeMsg.ChildNodes.Item(0).InnerText, nodeMsg.ChildNodes.Item(1).InnerText, nodeMsg.ChildNodes.Item(2)?.InnerText);
                     }
                     if (mensagemRetorno.Count == 0)
                     {
@@ -89,7 +89,7 @@ namespace plugins
             if (url.StartsWith("https"))
             {
                 ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
-                nfseWS.ClientCertificates.Add(certificado);
+                if (certificado != null) nfseWS.ClientCertificates.Add(certificado);
             }
             return nfseWS;
         }
