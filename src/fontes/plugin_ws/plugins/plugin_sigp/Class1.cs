@@ -474,8 +474,7 @@ namespace plugins
         public static string FormatDateTime(string originalString, string inputFormat)
         {
             DateTime dateTime = DateTime.ParseExact(originalString, inputFormat, CultureInfo.InvariantCulture);
-            string order1Date = dateTime.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture);
-            return order1Date;
+            return dateTime.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture);
         }
 
     }
