@@ -85,7 +85,6 @@ namespace plugins
                     XmlDocument docnfse = new XmlDocument();
                     docnfse.LoadXml(xmlnfse);
                     var numeroNodeList = docnfse.GetElementsByTagName("Numero", "*");
-                    var numeroLoteNodeList = docnfse.GetElementsByTagName("NumeroLote", "*");
                     var serieNodeList = docnfse.GetElementsByTagName("Serie", "*");
                     var codigoVerificacaoNodeList = docnfse.GetElementsByTagName("CodigoVerificacao", "*");
                     var dataemissao = docnfse.GetElementsByTagName("DataEmissao", "*");
